@@ -57,7 +57,7 @@ namespace CustomActions.Tests
         public void InstallAddsSignedDriver()
         {
             Assert.Equal(ActionResult.Success, CustomAction.Install(new Session(Driver("signed.inf"), log)));
-            Assert.True(File.Exists(Path.Combine(root, "DriverStore", "signed.inf")));
+            Assert.True(File.Exists(Path.Combine(root, "DriverStore", "oem0", "signed.inf")));
         }
 
         [Fact]
@@ -66,7 +66,7 @@ namespace CustomActions.Tests
             Assert.Equal(ActionResult.Success, CustomAction.Install(new Session(Driver("signed.inf"), log)));
 
             Assert.Equal(ActionResult.Success, CustomAction.Uninstall(new Session(Driver("signed.inf"), log)));
-            Assert.False(File.Exists(Path.Combine(root, "DriverStore", "signed.inf")));
+            Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "DriverStore")));
         }
 
         [Theory]

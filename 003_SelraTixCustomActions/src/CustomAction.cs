@@ -88,7 +88,8 @@ namespace SelraTix.CustomActions
                 }
 
                 session.Log("Processing driver: " + driverPath);
-                // The INF must exist even when uninstalling, because pnputil is given this path.
+                // The INF must exist even when uninstalling, though only its file name is used there,
+                // to find the published name that pnputil deletes.
                 if (!File.Exists(driverPath))
                 {
                     session.Log("Driver file does not exist: " + driverPath);
@@ -162,8 +163,10 @@ namespace SelraTix.CustomActions
                     }
                 }
 
-                // Construct arguments for pnputil.exe
-                string arguments = $"{commandArgs} \"{driverPath}\" {appendArgs}";
+                // Construct arguments for pnputil.exe; a driver package is deleted by its published
+                // oemNN.inf name, not by the path of the INF it was added from
+                string driverName = isUninstall ? GetPublishedName(pnputilPath, driverPath) : driverPath;
+                string arguments = $"{commandArgs} \"{driverName}\" {appendArgs}";
                 session.Log("Executing process: pnputil.exe " + arguments);
 
                 // Execute pnputil.exe and collect output
@@ -180,9 +183,9 @@ namespace SelraTix.CustomActions
                 }
 
                 session.Log($"Finished executing process: pnputil.exe {arguments} with exit code: {exitCode}");
-                // Any nonzero exit code fails the action, including codes that pnputil may use to
-                // report success with a pending reboot.
-                if (exitCode != 0)
+                // Any other nonzero exit code fails the action; 3010 (ERROR_SUCCESS_REBOOT_REQUIRED)
+                // is pnputil's success with a pending reboot.
+                if (exitCode != 0 && exitCode != 3010)
                 {
                     return ActionResult.Failure;
                 }
@@ -235,7 +238,39 @@ namespace SelraTix.CustomActions
             exeProcess.CancelErrorRead();
 
             outputBuilder = localOutputBuilder;
-            return exeProcess.ExitCode;
+            using (exeProcess)
+            {
+                return exeProcess.ExitCode;
+            }
+        }
+
+        /// <summary>
+        /// Finds the published name (oemNN.inf) under which pnputil added the given INF.
+        /// </summary>
+        /// <param name="pnputilPath">The path to pnputil.exe.</param>
+        /// <param name="infFilePath">Path to the .inf file that was added.</param>
+        /// <returns>The published name, or the INF path itself when no added package has its name.</returns>
+        private static string GetPublishedName(string pnputilPath, string infFilePath)
+        {
+            // Each package of /enum-drivers lists its published name and then its original INF name;
+            // the labels are localized, so only the values after ':' are compared.
+            string infFileName = Path.GetFileName(infFilePath);
+            string publishedName = null;
+            RunProcess(pnputilPath, "/enum-drivers", out StringBuilder outputBuilder);
+            foreach (string line in outputBuilder.ToString().Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string value = line.Substring(line.IndexOf(':') + 1).Trim();
+                if (publishedName != null && string.Equals(value, infFileName, StringComparison.OrdinalIgnoreCase))
+                {
+                    return publishedName;
+                }
+                if (value.StartsWith("oem", StringComparison.OrdinalIgnoreCase) && value.EndsWith(".inf", StringComparison.OrdinalIgnoreCase))
+                {
+                    publishedName = value;
+                }
+            }
+
+            return infFilePath;
         }
 
         /// <summary>
@@ -245,11 +280,15 @@ namespace SelraTix.CustomActions
         /// <param name="outputBuilder">StringBuilder object to store output.</param>
         private static void ReadOutput(DataReceivedEventArgs e, StringBuilder outputBuilder)
         {
-            // Null Data marks end of stream and is dropped along with blank lines.
+            // Null Data marks end of stream and is dropped along with blank lines. Stdout and
+            // stderr arrive on different threads, so appends to the shared builder take its lock.
             string dataLine = e.Data;
             if (!string.IsNullOrEmpty(dataLine))
             {
-                outputBuilder.Append(dataLine + Environment.NewLine);
+                lock (outputBuilder)
+                {
+                    outputBuilder.Append(dataLine + Environment.NewLine);
+                }
             }
         }
 

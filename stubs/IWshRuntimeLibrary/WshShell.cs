@@ -74,6 +74,15 @@ namespace IWshRuntimeLibrary
 
         public string WorkingDirectory { get; set; }
 
+        // The vtable gaps of the interop interface stand for members this class leaves out.
+        void IWshShortcut._VtblGap1_13()
+        {
+        }
+
+        void IWshShortcut._VtblGap2_1()
+        {
+        }
+
         public void Save()
         {
             uint linkFlags = BitConverter.ToUInt32(beforeWorkingDir, LinkFlagsOffset) | HasWorkingDir;

@@ -23,6 +23,12 @@ namespace IWshRuntimeLibrary
         }
 
         /// <summary>
+        /// Holds the 13 vtable slots of Arguments, Description, Hotkey, IconLocation, RelativePath,
+        /// TargetPath and WindowStyle, so that the members below bind to their own slots.
+        /// </summary>
+        void _VtblGap1_13();
+
+        /// <summary>
         /// Dispatch id 1007 must match the COM object's WorkingDirectory; strings cross as BSTR
         /// both ways.
         /// </summary>
@@ -37,6 +43,11 @@ namespace IWshRuntimeLibrary
             [DispId(1007)]
             [param: MarshalAs(UnmanagedType.BStr), In] set;
         }
+
+        /// <summary>
+        /// Holds the vtable slot of Load.
+        /// </summary>
+        void _VtblGap2_1();
 
         /// <summary>
         /// Writes the changed properties back to the shortcut file.
