@@ -1,4 +1,3 @@
-using FixShortcutWokingDirectory;
 using Microsoft.Deployment.WindowsInstaller;
 using System;
 using System.Text.RegularExpressions;
